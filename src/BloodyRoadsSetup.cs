@@ -193,9 +193,9 @@ static class BloodyRoads {
       if (path == "/__alive" || path == "/__bloodyroads") { Interlocked.Exchange(ref lastAlive, DateTime.UtcNow.Ticks); Send(ns, "200 OK", "text/plain", Encoding.ASCII.GetBytes("bloodyroads")); return; }
       if (path == "/__exit") { Send(ns, "204 No Content", "text/plain", new byte[0]); new Thread(delegate() { Thread.Sleep(300); Quit(); }).Start(); return; }
       if (path == "/") path = "/index.html";
-      string rel = path.TrimStart('/').Replace('/', '\\');
+      string rel = path.TrimStart('/').Replace('/', Path.DirectorySeparatorChar);
       string file = Path.GetFullPath(Path.Combine(Game, rel));
-      if (!file.StartsWith(Game + "\\", StringComparison.OrdinalIgnoreCase) || !File.Exists(file)) {
+      if (!file.StartsWith(Game + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase) || !File.Exists(file)) {
         Send(ns, "404 Not Found", "text/plain", Encoding.ASCII.GetBytes("not found"));
         return;
       }
