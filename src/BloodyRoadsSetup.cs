@@ -164,11 +164,11 @@ static class BloodyRoads {
   // browser if neither is installed.
   static void OpenWindow(int port) {
     string url = "http://127.0.0.1:" + port + "/index.html?app=pc";
-    string ck = FindBrowser();
-    if (ck == null) { Process.Start(url); return; }
+    string browserExe = FindBrowser();
+    if (browserExe == null) { Process.Start(url); return; }
     string prof = Path.Combine(Dir, "browser");
     Directory.CreateDirectory(prof);
-    ProcessStartInfo psi = new ProcessStartInfo(ck,
+    ProcessStartInfo psi = new ProcessStartInfo(browserExe,
       "--app=\"" + url + "\" --user-data-dir=\"" + prof + "\" " +
       "--no-first-run --no-default-browser-check " +
       "--disable-features=Translate,TranslateUI --autoplay-policy=no-user-gesture-required " +
