@@ -55,8 +55,8 @@ static class BloodyRoads {
     Directory.CreateDirectory(Dir);
     // replace only the game files; saves (localStorage of the old port) are kept
     if (Directory.Exists(Game)) Directory.Delete(Game, true);
-    using (Stream gz = Assembly.GetExecutingAssembly().GetManifestResourceStream("game.zip"))
-    using (ZipArchive za = new ZipArchive(gz)) za.ExtractToDirectory(Game);
+    using (Stream zip = Assembly.GetExecutingAssembly().GetManifestResourceStream("game.zip"))
+    using (ZipArchive za = new ZipArchive(zip)) za.ExtractToDirectory(Game);
     if (!String.Equals(Path.GetFullPath(self), Path.GetFullPath(Exe), StringComparison.OrdinalIgnoreCase))
       File.Copy(self, Exe, true);
     File.WriteAllText(Path.Combine(Dir, "version.txt"), Version);
