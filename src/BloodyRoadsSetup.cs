@@ -109,13 +109,13 @@ static class BloodyRoads {
 
   static void Run() {
     // already running?  just focus that one
-    foreach (int lp in Ports) {
-      try { using (WebClient c = new WebClient()) if (c.DownloadString("http://127.0.0.1:" + lp + "/__bloodyroads") == "bloodyroads") { OpenWindow(lp); return; } } catch {}
+    foreach (int p in Ports) {
+      try { using (WebClient c = new WebClient()) if (c.DownloadString("http://127.0.0.1:" + p + "/__bloodyroads") == "bloodyroads") { OpenWindow(p); return; } } catch {}
     }
     TcpListener srv = null;
     int port = 0;
-    foreach (int rp in Ports) {
-      try { srv = new TcpListener(IPAddress.Loopback, rp); srv.Start(); port = rp; break; } catch { srv = null; }
+    foreach (int p in Ports) {
+      try { srv = new TcpListener(IPAddress.Loopback, p); srv.Start(); port = p; break; } catch { srv = null; }
     }
     if (srv == null) throw new Exception("No free port (8810-8813).");
     new Thread(delegate() {
